@@ -176,19 +176,17 @@ internal static partial class WindowWatcher
     private static void ReadRawKeyboard()
     {
         int o = HeaderSize;
-        // By the RAWKEYBOARD layout, offset 0 is the make code and offset 6 the virtual key, so
-        // vkey holds the scan code and scan holds the virtual key; Record takes them in that
-        // order.
-        var vkey = (ushort)Marshal.ReadInt16(_rawBuf, o);
+        // By the RAWKEYBOARD layout, offset 0 is the make code and offset 6 the virtual key.
+        var scanCode = (ushort)Marshal.ReadInt16(_rawBuf, o);
         var flags = (ushort)Marshal.ReadInt16(_rawBuf, o + 2);
-        var scan = (ushort)Marshal.ReadInt16(_rawBuf, o + 6);
+        var vk = (ushort)Marshal.ReadInt16(_rawBuf, o + 6);
         int extra = Marshal.ReadInt32(_rawBuf, o + 12);
 
         if (extra == (int)Signature) return;
         // Keeps the virtual key within 1..254 so it indexes the 256-entry arrays.
-        if (scan == 0 || scan >= 255) return;
+        if (vk == 0 || vk >= 255) return;
 
-        Record(scan, vkey, (flags & RI_KEY_E0) != 0, (flags & RI_KEY_BREAK) == 0);
+        Record(vk, scanCode, (flags & RI_KEY_E0) != 0, (flags & RI_KEY_BREAK) == 0);
     }
 
     private static void ReadRawMouse()
