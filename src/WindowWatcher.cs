@@ -192,19 +192,19 @@ internal static partial class WindowWatcher
     private static void ReadRawMouse()
     {
         int o = HeaderSize;
-        var usFlags = (ushort)Marshal.ReadInt16(_rawBuf, o + 4);
+        var buttonFlags = (ushort)Marshal.ReadInt16(_rawBuf, o + 4);
         int extra = Marshal.ReadInt32(_rawBuf, o + 20);
 
         // Reports that only carry movement change no buttons.
-        if (usFlags == 0) return;
+        if (buttonFlags == 0) return;
         if (extra == (int)Signature) return;
 
         for (int i = 0; i < RawMouseVks.Length; i++)
         {
             // Down bit 2i is applied before up bit 2i+1, so a press and release in one report ends
             // up, with Seq moved twice. For X1 (i = 3) these are 0x40 and 0x80.
-            if ((usFlags & (1 << (2 * i))) != 0) Set(RawMouseVks[i], true);
-            if ((usFlags & (1 << (2 * i + 1))) != 0) Set(RawMouseVks[i], false);
+            if ((buttonFlags & (1 << (2 * i))) != 0) Set(RawMouseVks[i], true);
+            if ((buttonFlags & (1 << (2 * i + 1))) != 0) Set(RawMouseVks[i], false);
         }
     }
 
