@@ -10,7 +10,7 @@ namespace AutoBhop;
 internal static partial class WindowWatcher
 {
     /// <summary>Input whose extra message info carries this value is ignored.</summary>
-    public static readonly IntPtr Signature = new(unchecked((int)0xBADC0DE));
+    public static readonly IntPtr Signature = new(0xBADC0DE);
 
     private const int GWLP_WNDPROC = -4;
     private const uint WM_KEYDOWN = 0x100;
@@ -142,7 +142,7 @@ internal static partial class WindowWatcher
             case WM_XBUTTONUP:
                 // The high word of wParam is 1 for X1 and 2 for X2; for example, 0x00010020 gives
                 // 0x05.
-                vk = (((long)wParam >> 16) & 0xFFFF) == 1 ? 0x05 : 0x06;
+                vk = ((wParam >> 16) & 0xFFFF) == 1 ? 0x05 : 0x06;
                 down = msg != WM_XBUTTONUP;
                 break;
             default: return;
@@ -175,12 +175,11 @@ internal static partial class WindowWatcher
 
     private static void ReadRawKeyboard()
     {
-        int o = HeaderSize;
         // By the RAWKEYBOARD layout, offset 0 is the make code and offset 6 the virtual key.
-        var scanCode = (ushort)Marshal.ReadInt16(_rawBuf, o);
-        var flags = (ushort)Marshal.ReadInt16(_rawBuf, o + 2);
-        var vk = (ushort)Marshal.ReadInt16(_rawBuf, o + 6);
-        int extra = Marshal.ReadInt32(_rawBuf, o + 12);
+        var scanCode = (ushort)Marshal.ReadInt16(_rawBuf, HeaderSize);
+        var flags = (ushort)Marshal.ReadInt16(_rawBuf, HeaderSize + 2);
+        var vk = (ushort)Marshal.ReadInt16(_rawBuf, HeaderSize + 6);
+        int extra = Marshal.ReadInt32(_rawBuf, HeaderSize + 12);
 
         if (extra == (int)Signature) return;
         // Keeps the virtual key within 1..254 so it indexes the 256-entry arrays.
@@ -191,9 +190,8 @@ internal static partial class WindowWatcher
 
     private static void ReadRawMouse()
     {
-        int o = HeaderSize;
-        var buttonFlags = (ushort)Marshal.ReadInt16(_rawBuf, o + 4);
-        int extra = Marshal.ReadInt32(_rawBuf, o + 20);
+        var buttonFlags = (ushort)Marshal.ReadInt16(_rawBuf, HeaderSize + 4);
+        int extra = Marshal.ReadInt32(_rawBuf, HeaderSize + 20);
 
         // Reports that only carry movement change no buttons.
         if (buttonFlags == 0) return;
